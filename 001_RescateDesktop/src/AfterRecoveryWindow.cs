@@ -155,7 +155,7 @@ public sealed class AfterRecoveryWindow : Window
                 string progress=Path.Combine(plan.ReportFolder,"reuse-progress.json");
                 if(File.Exists(progress))
                 {
-                    try{using JsonDocument x=JsonDocument.Parse(await File.ReadAllTextAsync(progress));detail.Text=$"{x.RootElement.GetProperty("Status").GetString()}\nArchivos: {x.RootElement.GetProperty("Copied")} / {x.RootElement.GetProperty("Total")}\nNo desconectes la memoria. Los respaldos permanecen en la computadora.";}catch(IOException){}catch(JsonException){}
+                    try{using JsonDocument x=JsonDocument.Parse(await File.ReadAllTextAsync(progress));detail.Text=$"{x.RootElement.GetProperty("Status").GetString()}\nArchivos: {x.RootElement.GetProperty("Done")} / {x.RootElement.GetProperty("Total")}\nNo desconectes la memoria. Los respaldos permanecen en la computadora.";}catch(IOException){}catch(JsonException){}
                 }
             }
             string result=Path.Combine(plan.ReportFolder,"reuse-result.json");

@@ -117,7 +117,7 @@ catch (Exception error)
 {
     // The error report is written only when the report folder was read and still exists; failures
     // before that go only to stderr and the exit code.
-    if (reportFolder != null && Directory.Exists(reportFolder)) await ImageAcquirer.AtomicJson(Path.Combine(reportFolder, "reuse-result.json"), new { Status = "Error", Formatted = formatStarted, Copied = copied, error.Message, Warning = "Si el formateo comenzó, no se revierte. Los respaldos de la computadora se conservan." });
+    if (reportFolder != null && Directory.Exists(reportFolder)) await ImageAcquirer.AtomicJson(Path.Combine(reportFolder, "reuse-result.json"), new { Status = "Error", Formatted = formatStarted, Copied = copied, Error = error.Message, Warning = "Si el formateo comenzó, no se revierte. Los respaldos de la computadora se conservan." });
     Console.Error.WriteLine(error.Message); Environment.ExitCode = 1;
 }
 

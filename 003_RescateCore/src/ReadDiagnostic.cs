@@ -3,7 +3,7 @@ using System.Security.Cryptography;
 
 namespace Rescate.Core;
 
-public sealed record ReadDiagnosticResult(string Identity, long TotalBytes, long ReadBytes, bool Complete, string Status, string Recommendation, string Sha256, long? ErrorOffset, string Error, double Seconds, int SlowBlocks, DateTime DateUtc);
+public sealed record ReadDiagnosticResult(string Identity, long TotalBytes, long ReadBytes, bool Complete, string Status, string Recommendation, string Sha256, long? ErrorOffset, string? Error, double Seconds, int SlowBlocks, DateTime DateUtc);
 
 public static class ReadDiagnostic
 {
@@ -22,7 +22,7 @@ public static class ReadDiagnostic
             var iteration = Stopwatch.StartNew();
             try
             {
-                int count = await source.ReadAsync(offset, buffer.AsMemory(0, toRead), token);
+                int count = await source.Read(offset, buffer.AsMemory(0, toRead), token);
                 // A zero-byte read before Length is reached is treated as a read error, which also
                 // stops the loop from spinning on the same offset.
                 if (count == 0) { status = "ERRO_DE_LEITURA"; recommendation = "ir_para_imagem_read_only"; error = "EOF antes do tamanho informado."; errorOffset = offset; break; }
@@ -44,6 +44,6 @@ public static class ReadDiagnostic
         var complete = offset == source.Length;
         // The hash covers only the bytes read, so it is reported only when the whole source was
         // read.
-        return new ReadDiagnosticResult(source.Label, source.Length, offset, complete, status, complete ? recommendation : "ir_para_imagem_read_only", complete ? Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant() : "INCOMPLETO", errorOffset, error ?? "", sw.Elapsed.TotalSeconds, slow, DateTime.UtcNow);
+        return new ReadDiagnosticResult(source.Identity, source.Length, offset, complete, status, complete ? recommendation : "ir_para_imagem_read_only", complete ? Convert.ToHexString(hash.GetHashAndReset()) : "INCOMPLETO", errorOffset, error, sw.Elapsed.TotalSeconds, slow, DateTime.UtcNow);
     }
 }
