@@ -47,7 +47,7 @@ public sealed class ImageAcquirer
                 var cancelled = token.IsCancellationRequested; long failed = cancelled ? 0 : length;
                 if (failed > 0) ranges.Add(new(offset, failed, "Ilegible", block.Elapsed.TotalMilliseconds));
                 if (offset + failed < source.Length) ranges.Add(new(offset + failed, source.Length - offset - failed, "Pendiente", null));
-                await image.FlushAsync(CancellationToken.None); image.Flush(true);
+                image.Flush(true);
                 var stopped = Map("Incompleta", failed) with { Error = cancelled ? "La copia se canceló; el resto de la memoria queda pendiente." : error.Message,
                     ErrorStage = cancelled ? "Cancelación" : "Lectura", ErrorOffset = offset, ErrorCode = error.HResult };
                 await AtomicJson(mapPath, stopped);
@@ -65,7 +65,7 @@ public sealed class ImageAcquirer
             // The map is saved now and then, every five seconds, so an interrupted copy still shows how far it got.
             if (clock.Elapsed - saved > TimeSpan.FromSeconds(5)) { saved = clock.Elapsed; await AtomicJson(mapPath, Map("En curso")); }
         }
-        await image.FlushAsync(CancellationToken.None); image.Flush(true);
+        image.Flush(true);
         var done = Map("Completa") with { Complete = true, ImageSha256 = Convert.ToHexString(hash.GetHashAndReset()) };
         await AtomicJson(mapPath, done);
         return done;
