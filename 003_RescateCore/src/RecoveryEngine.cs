@@ -220,7 +220,7 @@ public sealed class RecoveryEngine
             // The reports are written even after a cancel or failure, and without the token, so a
             // cancelled export still gets its reports.
             await File.WriteAllTextAsync(Path.Combine(dir, "informe.json"), JsonSerializer.Serialize(
-                new { Image = session.Image.Sha256, Selected = entries.Count, Exported = reports.Count, Files = reports }, Json), CancellationToken.None);
+                new { ImageSha256 = session.Image.Sha256, Selected = entries.Count, Exported = reports.Count, Files = reports }, Json), CancellationToken.None);
             await WriteCsv(Path.Combine(dir, "informe.csv"), reports);
         }
         return dir;
