@@ -289,10 +289,9 @@ public sealed class RecoveryEngine
     public static async Task Save(RecoverySession session, string dir)
     {
         var path = Path.Combine(dir, "session.json");
-        await File.WriteAllTextAsync(path + ".tmp", JsonSerializer.Serialize(session, Json));
         // The session is written to a temporary file and then moved over the old one, so an
         // interrupted write never leaves a truncated session.json.
-        File.Move(path + ".tmp", path, true);
+        await ImageAcquirer.AtomicJson(path, session);
     }
 
     const int CatalogLimit = 200_000;
