@@ -27,9 +27,9 @@ sealed record SavedRecovery(string Folder, bool HasFiles)
             else
             {
                 if (File.Exists(Path.Combine(current.Path, "usb.img"))) found.Add(new(current.Path, false));
-                // Subfolders are searched only down to depth 3 below the root.
+                // Subfolders are searched only down to depth 3 below the root; a folder that can't be read is skipped.
                 if (current.Depth >= 3) continue;
-                foreach (var child in Directory.EnumerateDirectories(current.Path))
+                foreach (var child in Directory.EnumerateDirectories(current.Path, "*", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 }))
                     if ((File.GetAttributes(child) & FileAttributes.ReparsePoint) == 0) folders.Enqueue((child, current.Depth + 1));
             }
         }

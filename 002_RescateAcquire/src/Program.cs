@@ -139,11 +139,11 @@ namespace Rescate.Acquire
             // Disk numbers 0 to 256 and lengths up to 2 TiB (2L << 40) are accepted.
             if (disk is < 0 or > 256 || expectedLength <= 0 || expectedLength > 2L << 40 || string.IsNullOrWhiteSpace(expectedProduct)) throw new IOException("Selección de dispositivo no válida.");
             PhysicalDiskNumber = disk;
-            // The read handle is separate from the query handle below; the 0x20000000 flag is only
-            // added when unbuffered is requested.
-            handle = File.OpenHandle($@"\\.\PhysicalDrive{disk}", FileMode.Open, FileAccess.Read, FileShare.ReadWrite, FileOptions.Asynchronous | (unbuffered ? (FileOptions)0x20000000 : 0), 0);
             try
             {
+                // The read handle is separate from the query handle below; the 0x20000000 flag is only
+                // added when unbuffered is requested.
+                handle = File.OpenHandle($@"\\.\PhysicalDrive{disk}", FileMode.Open, FileAccess.Read, FileShare.ReadWrite, FileOptions.Asynchronous | (unbuffered ? (FileOptions)0x20000000 : 0), 0);
                 using var query = File.OpenHandle($@"\\.\PhysicalDrive{disk}", FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 var desc = Query(query, 0x002D1400, new byte[12], 4096); // STORAGE_PROPERTY_QUERY + StorageDeviceProperty
                 // BusType is read at byte 28 of the descriptor and must be 7, matching the comment
@@ -159,7 +159,7 @@ namespace Rescate.Acquire
                 if (Length != expectedLength || SectorSize is not (512 or 4096)) throw new IOException("Cambió la capacidad o la geometría del dispositivo. No se leerá.");
                 Identity = $"PhysicalDrive{disk}|USB|{serial}|{vendor}|{product}|{Length}|{SectorSize}";
             }
-            catch { handle.Dispose(); ((IDisposable)aligned).Dispose(); throw; }
+            catch { handle?.Dispose(); ((IDisposable)aligned).Dispose(); throw; }
         }
         public int? PhysicalDiskNumber { get; }
         public long Length { get; }

@@ -19,7 +19,7 @@ public static class ImageCleanup
 
     public static ImageCleanupPlan? Find(string reviewFolder)
     {
-        for (var folder = Safety.LocalPath(reviewFolder); Path.GetDirectoryName(folder) != null; folder = Path.GetDirectoryName(folder)!)
+        for (string? folder = Safety.LocalPath(reviewFolder); folder != null; folder = Path.GetDirectoryName(folder))
             if (File.Exists(Path.Combine(folder, "usb.img.map.json"))) return Inspect(folder);
         return null;
     }

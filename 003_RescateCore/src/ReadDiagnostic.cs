@@ -28,7 +28,7 @@ public static class ReadDiagnostic
                 if (count == 0) { status = "ERRO_DE_LEITURA"; recommendation = "ir_para_imagem_read_only"; error = "EOF antes do tamanho informado."; errorOffset = offset; break; }
                 hash.AppendData(buffer, 0, count); offset += count;
             }
-            catch (Exception ex) when (ex is IOException or OperationCanceledException or NotSupportedException or UnauthorizedAccessException)
+            catch (Exception ex) when (ex is IOException or NotSupportedException or UnauthorizedAccessException || ex is OperationCanceledException && !token.IsCancellationRequested)
             {
                 status = "ERRO_DE_LEITURA"; recommendation = "ir_para_imagem_read_only"; error = ex.Message; errorOffset = offset; break;
             }

@@ -55,7 +55,10 @@ public static class ReusePlanner{
    // are skipped before hashing.
    string sha=entry.GetProperty("sha256").GetString()!;if(!seen.Add(sha))continue;
    if(!string.Equals(await RecoveryEngine.HashFile(source,token),sha,StringComparison.OrdinalIgnoreCase))throw new IOException("Cambió un archivo revisado; no se prepara el borrado.");
-   string rel=CheckedRelativePath(Path.Combine(Safety.SafeName(entry.GetProperty("group").GetString()!),Safety.SafeName(Path.GetFileName(source))));files.Add(new(source,rel,new FileInfo(source).Length,sha));
+   string group=Safety.SafeName(entry.GetProperty("group").GetString()!),name=Safety.SafeName(Path.GetFileName(source)),rel=CheckedRelativePath(Path.Combine(group,name));
+   // A name already taken in the group gets " (2)", " (3)"... before its extension, so no checked file overwrites another.
+   for(int n=2;files.Any(f=>string.Equals(f.RelativePath,rel,StringComparison.OrdinalIgnoreCase));n++)rel=CheckedRelativePath(Path.Combine(group,Path.GetFileNameWithoutExtension(name)+$" ({n})"+Path.GetExtension(name)));
+   files.Add(new(source,rel,new FileInfo(source).Length,sha));
   }
   if(files.Count==0)throw new IOException("No hay archivos comprobados para respaldar la operación.");
   // 128 MiB stays free on top of the files; for example, a 1,000,000,000-byte stick accepts at

@@ -55,8 +55,8 @@ public sealed class PhysicalSource:IReadOnlySource,IDisposable{
  public PhysicalSource(int disk,long expectedLength,string expectedProduct,bool unbuffered=false){
   // Disk numbers 0–256 and lengths up to 2 TiB are accepted.
   if(disk<0||disk>256||expectedLength<=0||expectedLength>2L*1024*1024*1024*1024||string.IsNullOrWhiteSpace(expectedProduct))throw new IOException("Selección de dispositivo no válida.");PhysicalDiskNumber=disk;
-  handle=File.OpenHandle(@"\\.\PhysicalDrive"+disk,FileMode.Open,FileAccess.Read,FileShare.ReadWrite,FileOptions.Asynchronous|(unbuffered?NoBuffering:FileOptions.None));
   try{
+   handle=File.OpenHandle(@"\\.\PhysicalDrive"+disk,FileMode.Open,FileAccess.Read,FileShare.ReadWrite,FileOptions.Asynchronous|(unbuffered?NoBuffering:FileOptions.None));
    // DeviceIoControl is called with no OVERLAPPED, so the queries use a separate synchronous
    // handle instead of the asynchronous read handle.
    using var validation=File.OpenHandle(@"\\.\PhysicalDrive"+disk,FileMode.Open,FileAccess.Read,FileShare.ReadWrite,FileOptions.None);
@@ -72,7 +72,7 @@ public sealed class PhysicalSource:IReadOnlySource,IDisposable{
    // Only 512 or 4096 is allowed. Both divide the 1 MiB buffer and fit its 4096-byte alignment.
    if(Length!=expectedLength||SectorSize is not (512 or 4096))throw new IOException("Cambió la capacidad o la geometría del dispositivo. No se leerá.");
    Identity=$"PhysicalDrive{disk}|USB|{vendor}|{product}|{serial}|{Length}|{SectorSize}";
-  }catch{handle.Dispose();((IDisposable)aligned).Dispose();throw;}
+  }catch{handle?.Dispose();((IDisposable)aligned).Dispose();throw;}
  }
  public async ValueTask<int> Read(long offset,Memory<byte> buffer,CancellationToken token){
   // Unbuffered reads need offsets and lengths that are whole sectors, and no read may exceed the 1
