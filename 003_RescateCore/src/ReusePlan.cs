@@ -43,7 +43,7 @@ public static class ReusePlanner{
   if(!result.Complete||result.Error!=null||result.TotalBytes!=target.Size||result.Sha256!=map.ImageSha256||DateTime.UtcNow-result.DateUtc>TimeSpan.FromHours(24))throw new IOException("El último diagnóstico no es reciente, completo y coincidente con la copia. Reutilización bloqueada.");
   string currentHash=await RecoveryEngine.HashFile(image,token);
   if(!string.Equals(currentHash,map.ImageSha256,StringComparison.OrdinalIgnoreCase))throw new IOException("La imagen guardada cambió. No se permite borrar la USB.");
-  var files=new List<ReuseFile>();var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+  var files=new List<ReuseFile>();var seen=new HashSet<string>(StringComparer.OrdinalIgnoreCase);var taken=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
   string catalogText=await File.ReadAllTextAsync(Path.Combine(reviewFolder,"informes","por-tipo.json"),token);
   using var catalog=JsonDocument.Parse(catalogText);
   foreach(var entry in catalog.RootElement.GetProperty("files").EnumerateArray()){
@@ -57,7 +57,7 @@ public static class ReusePlanner{
    if(!string.Equals(await RecoveryEngine.HashFile(source,token),sha,StringComparison.OrdinalIgnoreCase))throw new IOException("Cambió un archivo revisado; no se prepara el borrado.");
    string group=Safety.SafeName(entry.GetProperty("group").GetString()!),name=Safety.SafeName(Path.GetFileName(source)),rel=CheckedRelativePath(Path.Combine(group,name));
    // A name already taken in the group gets " (2)", " (3)"... before its extension, so no checked file overwrites another.
-   for(int n=2;files.Any(f=>string.Equals(f.RelativePath,rel,StringComparison.OrdinalIgnoreCase));n++)rel=CheckedRelativePath(Path.Combine(group,Path.GetFileNameWithoutExtension(name)+$" ({n})"+Path.GetExtension(name)));
+   for(int n=2;!taken.Add(rel);n++)rel=CheckedRelativePath(Path.Combine(group,Path.GetFileNameWithoutExtension(name)+$" ({n})"+Path.GetExtension(name)));
    files.Add(new(source,rel,new FileInfo(source).Length,sha));
   }
   if(files.Count==0)throw new IOException("No hay archivos comprobados para respaldar la operación.");
