@@ -1,7 +1,5 @@
 namespace Rescate.Core;
 
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 
 /// <summary>Compara contenidos exactos: inventario propio o exportaciones de otra herramienta.</summary>

@@ -1,6 +1,5 @@
 namespace Rescate.Core;
 using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 
 public sealed record ReusePlan(string Id,string Operation,UsbDisk Target,string DriveLetter,string ImagePath,string ImageSha256,
