@@ -149,15 +149,15 @@ namespace Rescate.Acquire
                 // BusType is read at byte 28 of the descriptor and must be 7, matching the comment
                 // on the check.
                 if (BitConverter.ToInt32(desc, 28) != 7) throw new IOException("El origen no es un dispositivo USB. Operación bloqueada."); // BusType USB
-                string vendor = Field(desc, 16), product = Field(desc, 24), serial = Field(desc, 12), expected = expectedProduct.Replace(" USB Device", "", StringComparison.OrdinalIgnoreCase).Trim();
+                string product = Field(desc, 16), serial = Field(desc, 24), vendor = Field(desc, 12), expected = expectedProduct.Replace(" USB Device", "", StringComparison.OrdinalIgnoreCase).Trim();
                 // The expected name has " USB Device" removed and must appear inside the reported
-                // serial-and-vendor text; an empty result is rejected.
-                if (expected.Length == 0 || !(serial + " " + vendor).Contains(expected, StringComparison.OrdinalIgnoreCase)) throw new IOException($"Cambió el modelo del origen: {serial} {vendor}.");
+                // vendor-and-product text; an empty result is rejected.
+                if (expected.Length == 0 || !(vendor + " " + product).Contains(expected, StringComparison.OrdinalIgnoreCase)) throw new IOException($"Cambió el modelo del origen: {vendor} {product}.");
                 var geometry = Query(query, 0x00070000, null, 24);
                 SectorSize = BitConverter.ToInt32(geometry, 20);
                 Length = BitConverter.ToInt64(Query(query, 0x0007405C, null, 8), 0);
                 if (Length != expectedLength || SectorSize is not (512 or 4096)) throw new IOException("Cambió la capacidad o la geometría del dispositivo. No se leerá.");
-                Identity = $"PhysicalDrive{disk}|USB|{serial}|{vendor}|{product}|{Length}|{SectorSize}";
+                Identity = $"PhysicalDrive{disk}|USB|{vendor}|{product}|{serial}|{Length}|{SectorSize}";
             }
             catch { handle?.Dispose(); ((IDisposable)aligned).Dispose(); throw; }
         }
@@ -206,15 +206,15 @@ namespace Rescate.Acquire
             length = size;
             // Memory is aligned to 4096 bytes so it also satisfies 512-byte sectors.
             data = (byte*)NativeMemory.AlignedAlloc((nuint)size, 4096);
-            if ((nuint)(nint)data == 0) throw new OutOfMemoryException();
+            if (data == null) throw new OutOfMemoryException();
         }
-        public override unsafe Span<byte> GetSpan() { if ((nuint)(nint)data == 0) throw new ObjectDisposedException(nameof(AlignedBuffer)); return new Span<byte>(data, length); }
-        public override unsafe System.Buffers.MemoryHandle Pin(int elementIndex = 0) { if ((nuint)(nint)data == 0 || (uint)elementIndex > (uint)length) throw new ArgumentOutOfRangeException(nameof(elementIndex)); return new System.Buffers.MemoryHandle(data + elementIndex); }
+        public override unsafe Span<byte> GetSpan() { if (data == null) throw new ObjectDisposedException(nameof(AlignedBuffer)); return new Span<byte>(data, length); }
+        public override unsafe System.Buffers.MemoryHandle Pin(int elementIndex = 0) { if (data == null || (uint)elementIndex > (uint)length) throw new ArgumentOutOfRangeException(nameof(elementIndex)); return new System.Buffers.MemoryHandle(data + elementIndex); }
         public override void Unpin() { }
         /// <summary>
         /// Freeing sets the pointer to null, so a second Dispose does nothing and later GetSpan or
         /// Pin calls throw.
         /// </summary>
-        protected override unsafe void Dispose(bool disposing) { if ((nuint)(nint)data != 0) { NativeMemory.AlignedFree(data); data = null; } }
+        protected override unsafe void Dispose(bool disposing) { if (data != null) { NativeMemory.AlignedFree(data); data = null; } }
     }
 }
