@@ -109,7 +109,7 @@ public sealed class RecoveryEngine
         var fields = line.Split('|');
         if (fields.Length < 11) return null;
         // The last nine fields of a body line are fixed, so they are counted from the end; a name
-        // containing '|' then splits into extra fields that line 108 joins back into the path.
+        // containing '|' then splits into extra fields that are joined back into the path below.
         var fixedStart = fields.Length - 9;
         var inode = fields[fixedStart];
         var metaType = fields[fixedStart + 1];
@@ -205,7 +205,7 @@ public sealed class RecoveryEngine
                     reports.Add(new(entry.Id, entry.Name, name, File.Exists(path) ? new FileInfo(path).Length : 0, "", "Interrumpido · parcial", entry.Method, "Exportación cancelada"));
                     throw;
                 }
-                catch (Exception error2) { error = error2.Message; }
+                catch (Exception exception) { error = exception.Message; }
                 var bytes = File.Exists(path) ? new FileInfo(path).Length : 0L;
                 var sha = File.Exists(path) ? await HashFile(path, token) : "";
                 // A clean exit with a byte count other than the catalogued size is still reported

@@ -34,8 +34,8 @@ public sealed class ToolRunner{
   // token because killing the process ends them.
   var output=binaryOutput==null?Collect(process.StandardOutput,lineOutput,CancellationToken.None):Copy(process.StandardOutput.BaseStream,binaryOutput);
   await process.WaitForExitAsync(CancellationToken.None);
-  var code=process.ExitCode;var firstOutput=await output;var firstError=await error;token.ThrowIfCancellationRequested();
-  return new(code,firstOutput,firstError);
+  var code=process.ExitCode;var outputText=await output;var errorText=await error;token.ThrowIfCancellationRequested();
+  return new(code,outputText,errorText);
  }
  private static async Task<string> Copy(Stream source,Stream destination){await source.CopyToAsync(destination);return "";}
  private static async Task<string> Collect(StreamReader reader,Action<string>? callback,CancellationToken token)

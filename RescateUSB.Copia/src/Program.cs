@@ -31,7 +31,7 @@ internal class Program{
    // La preselección visible no basta: en el instante de leer, el disco de la petición debe seguir siendo
    // exactamente el mismo en el inventario USB.
    var selected=new UsbDisk(request.DiskNumber,request.ExpectedProduct,"",request.ExpectedUniqueId??"",request.ExpectedBytes,"","",false,false,"");
-   var chosen=selected;var current=(await UsbInventory.List(cancel.Token)).SingleOrDefault(d=>d.Number==request.DiskNumber);AcquisitionSelection.Validate(chosen,current);
+   var current=(await UsbInventory.List(cancel.Token)).SingleOrDefault(d=>d.Number==request.DiskNumber);AcquisitionSelection.Validate(selected,current);
    using var source=new PhysicalSource(request.DiskNumber,request.ExpectedBytes,request.ExpectedProduct);
    await ImageAcquirer.AtomicJson(Path.Combine(folder,"source.json"),new{source.Identity,source.Length,source.SectorSize,Mode="GENERIC_READ",CapturedUtc=DateTime.UtcNow});
    var map=await new ImageAcquirer().Create(source,folder,false,null,cancel.Token);
